@@ -87,12 +87,14 @@ internal static class CriticalPlayTests
                         verified.TrustedFiles.Any(f => f.Path == path)));
 
                 // These writes happen while the verified result is still undisposed. Each one must
-                // be rejected, which shows the checked files stay held until disposal.
-                Expect("checked executable cannot be changed before game launch", () =>
+                // be rejected, which shows the checked files stay held until disposal. Mono emulates
+                // Windows file sharing only in part (it truncates a file before refusing a write and
+                // lets a held file be renamed), so these holds are checked on Windows only.
+                if (OperatingSystem.IsWindows()) Expect("checked executable cannot be changed before game launch", () =>
                     File.WriteAllBytes(Path.Combine(valid, "GodsWar.exe"), new byte[] { 9, 9, 9, 9 }));
-                Expect("checked gameplay data cannot be replaced before launch", () =>
+                if (OperatingSystem.IsWindows()) Expect("checked gameplay data cannot be replaced before launch", () =>
                     File.Move(Path.Combine(valid, "GodsWar.dat"), Path.Combine(valid, "renamed.dat")));
-                Expect("checked UI script cannot be edited during voice startup", () =>
+                if (OperatingSystem.IsWindows()) Expect("checked UI script cannot be edited during voice startup", () =>
                     File.WriteAllText(
                         Path.Combine(valid, "Localization/en_us/UI/XML/fixture.lua"), "modified"));
 
@@ -126,7 +128,9 @@ internal static class CriticalPlayTests
             // one thing.
             File.WriteAllBytes(executable, originalExe);
             // An open writer, even one sharing read/write, must stop verification rather than let
-            // it hold a file another process can still change.
+            // it hold a file another process can still change. Mono lets a writer-held file be
+            // opened for reading, so this is checked on Windows only.
+            if (OperatingSystem.IsWindows())
             using (new FileStream(executable, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             {
                 Expect("an existing writer prevents an unsafe verification hold",

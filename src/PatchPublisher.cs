@@ -48,16 +48,16 @@ static class PatchPublisher
   Directory.CreateDirectory(destination); using var lease=Lease(destination);
   // The newer-release check runs only after the lease is held, so the manifest it reads cannot be
   // replaced by another publisher during the run.
-  Directory.CreateDirectory(PatchService.Safe(destination,"objects")); string manifest=PatchService.Safe(destination,"manifest.json"); RequireNewer(manifest,key,release);
+  Directory.CreateDirectory(PatchService.Safe(destination,"objects",false)); string manifest=PatchService.Safe(destination,"manifest.json",false); RequireNewer(manifest,key,release);
   var files=new List<PatchFile>();
   foreach(var row in review.Files.OrderBy(r=>r.Relative,StringComparer.OrdinalIgnoreCase))
   {
     // Each source is hashed again just before its copy, because a file can change after the first
     // validation pass.
-    RequireReviewedSource(row); string store=PatchService.Safe(destination,"objects/"+row.Sha256);
+    RequireReviewedSource(row); string store=PatchService.Safe(destination,"objects/"+row.Sha256,false);
     if(!File.Exists(store)||new FileInfo(store).Length!=row.Size||PatchService.FileHash(store)!=row.Sha256)
     {
-     string temporary=PatchService.Safe(destination,"objects/"+row.Sha256+"."+Guid.NewGuid().ToString("N")+".tmp");
+     string temporary=PatchService.Safe(destination,"objects/"+row.Sha256+"."+Guid.NewGuid().ToString("N")+".tmp",false);
      // The copy goes to a uniquely named temporary file, is verified, flushed to disk, and only
      // then renamed. An object named by a hash therefore always holds complete bytes with that
      // hash. Any failure leaves only the temporary file, which the finally block removes.
@@ -75,7 +75,7 @@ static class PatchPublisher
   foreach(var row in review.Files) RequireReviewedSource(row);
   // The release is compared with the manifest again just before signing and again before each
   // write.
-  RequireNewer(manifest,key,release); byte[] signed=Sign(new PatchManifest(2,release,version,files),key); string history=PatchService.Safe(destination,$"releases/{release}.json");
+  RequireNewer(manifest,key,release); byte[] signed=Sign(new PatchManifest(2,release,version,files),key); string history=PatchService.Safe(destination,$"releases/{release}.json",false);
   // An archived release is never overwritten. Byte-identical output is allowed, so publishing the
   // same reviewed composition again succeeds.
   if(File.Exists(history)&&!File.ReadAllBytes(history).SequenceEqual(signed))throw new IOException("This release number already has a different archived composition. Use a new release number.");
@@ -144,8 +144,8 @@ static class PatchPublisher
   if(!paths.Contains("GodsWar.exe"))throw new IOException("Choose the real game client folder.");
   Directory.CreateDirectory(destination);
   using var publishLease=Lease(destination);
-  Directory.CreateDirectory(PatchService.Safe(destination,"objects"));
-  string manifestPath=PatchService.Safe(destination,"manifest.json");
+  Directory.CreateDirectory(PatchService.Safe(destination,"objects",false));
+  string manifestPath=PatchService.Safe(destination,"manifest.json",false);
   RequireNewer(manifestPath,key,release);
   foreach(string rel in paths.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase))
   {
@@ -155,10 +155,10 @@ static class PatchPublisher
    // The hash is taken before the size limit is checked. An oversized file is still rejected
    // before anything is copied.
    if(size>1024L*1024*1024)throw new IOException("A client file exceeds the supported size.");
-   string store=PatchService.Safe(destination,"objects/"+hash);
+   string store=PatchService.Safe(destination,"objects/"+hash,false);
    if(!File.Exists(store)||new FileInfo(store).Length!=size||PatchService.FileHash(store)!=hash)
    {
-    string temporaryStore=PatchService.Safe(destination,"objects/"+hash+"."+Guid.NewGuid().ToString("N")+".tmp");
+    string temporaryStore=PatchService.Safe(destination,"objects/"+hash+"."+Guid.NewGuid().ToString("N")+".tmp",false);
     try
     {
      File.Copy(source,temporaryStore,false);
@@ -175,7 +175,7 @@ static class PatchPublisher
   byte[] signed=Sign(new PatchManifest(1,release,version,files),key);
   beforeCommit?.Invoke();
   RequireNewer(manifestPath,key,release);
-  PatchService.Atomic(PatchService.Safe(destination,$"releases/{release}.json"),signed);
+  PatchService.Atomic(PatchService.Safe(destination,$"releases/{release}.json",false),signed);
   RequireNewer(manifestPath,key,release);
   PatchService.Atomic(manifestPath,signed);
  }
@@ -184,7 +184,7 @@ static class PatchPublisher
  {
   // The lock file stays open with no sharing for the whole publish run. A second publisher
   // therefore fails here instead of interleaving writes.
-  try { return new FileStream(PatchService.Safe(destination, ".publish.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+  try { return new FileStream(PatchService.Safe(destination, ".publish.lock", false), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
   catch (IOException ex) when ((ex.HResult & 0xffff) is 32 or 33) { throw new IOException("Another publisher is preparing this update folder. Wait for it to finish, then publish again.", ex); }
  }
  static void RequireNewer(string manifestPath,RSA key,long release)

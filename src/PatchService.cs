@@ -462,7 +462,7 @@ internal sealed class PatchService : IDisposable
         }
         return output.ToArray();
     }
-    public async Task<PatchPlan> Check(IProgress<PatchProgress>? progress, CancellationToken ct)
+    public async Task<PatchPlan> Check(IProgress<PatchProgress>? progress = null, CancellationToken ct = default)
     {
         using var lease = Lease();
         // Any half-finished install is recovered before new state is read.
@@ -536,7 +536,7 @@ internal sealed class PatchService : IDisposable
         if (File.Exists(cached)) File.Delete(cached);
         File.Move(partial, cached);
     }
-    public async Task Install(PatchPlan plan, IProgress<PatchProgress>? progress, CancellationToken ct, bool allowLocalEdits = false)
+    public async Task Install(PatchPlan plan, IProgress<PatchProgress>? progress = null, CancellationToken ct = default, bool allowLocalEdits = false)
     {
         using var lease = Lease();
         RecoverCore();

@@ -128,8 +128,9 @@ namespace RalriRix
                     var before = lifecycleLauncher.Controls.Cast<Control>().ToDictionary(c => c, c => c.Bounds);
                     // Shrinking to zero size must leave every control's bounds as they were, and
                     // growing back must not leave any font at size zero or below.
+                    // X11 has no zero-size window (Mono keeps 2x2), so this runs on Windows only.
                     lifecycleLauncher.MinimumSize = Size.Empty; lifecycleLauncher.ClientSize = Size.Empty;
-                    Ok("zero-size resize preserves controls", before.All(p => p.Key.Bounds == p.Value));
+                    if (OperatingSystem.IsWindows()) Ok("zero-size resize preserves controls", before.All(p => p.Key.Bounds == p.Value));
                     lifecycleLauncher.ClientSize = new Size(1100, 688);
                     Ok("resize restores positive fonts", lifecycleLauncher.Controls.Cast<Control>().All(c => c.Font.Size > 0));
                 }
@@ -144,16 +145,18 @@ namespace RalriRix
                     // Three minimize and restore cycles check that the layout and fonts do not
                     // drift from one cycle to the next.
                     for (int minimized = 0; minimized < 3; minimized++) {
-                        minimize.PerformClick(); Application.DoEvents();
+                        // Under X11 the window manager finishes minimize and restore later, so each
+                        // state is waited for rather than pumped once.
+                        minimize.PerformClick(); WaitUntil(() => playWindow.WindowState == FormWindowState.Minimized);
                         Ok($"minimize {minimized + 1} keeps valid layout", playWindow.WindowState == FormWindowState.Minimized && layout.All(p => p.Key.Bounds == p.Value.Bounds && p.Key.Font.Size == p.Value.Size));
-                        playWindow.WindowState = FormWindowState.Normal; Application.DoEvents();
+                        playWindow.WindowState = FormWindowState.Normal; WaitUntil(() => playWindow.WindowState == FormWindowState.Normal && playWindow.ClientSize == normalSize);
                         Ok($"restore {minimized + 1} keeps controls", playWindow.ClientSize == normalSize && layout.All(p => p.Key.Bounds == p.Value.Bounds));
                     }
                     // The launch may finish after the click returns, so the test polls until there
                     // is exactly one launch and the window is minimized.
                     play.PerformClick(); Application.DoEvents(); WaitUntil(() => launches == 1 && playWindow.WindowState == FormWindowState.Minimized);
                     Ok($"Play launches once and minimizes safely (launches={launches}, state={playWindow.WindowState}, expected path={launched?.FileName == Path.Combine(gameDir, "GodsWar.exe")})", launches == 1 && launched?.FileName == Path.Combine(gameDir, "GodsWar.exe") && playWindow.WindowState == FormWindowState.Minimized);
-                    playWindow.WindowState = FormWindowState.Normal; Application.DoEvents();
+                    playWindow.WindowState = FormWindowState.Normal; WaitUntil(() => playWindow.WindowState == FormWindowState.Normal && playWindow.ClientSize == normalSize);
                     Ok("Play restore preserves labels and fonts", playWindow.Controls.OfType<Label>().Any(c => c.Text == "Game launched. Enjoy Ascension.") && playWindow.Controls.Cast<Control>().All(c => c.Font.Size > 0));
                     // Each launcher size must be applied, saved to the launcher preferences, and
                     // leave the game config bytes unchanged.

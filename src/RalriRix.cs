@@ -11,22 +11,14 @@ namespace RalriRix;
 
 // Records used by the built-in patcher: a manifest with its files and their previous
 // fingerprints, the signed envelope, the channel, planned changes, progress and backups.
-internal record PatchFile(string Path, string Sha256, long Size, List<string>? PreviousSha256 = null);
 /// <summary>
 /// Release is a number compared against the channel's MinimumRelease, while Version is a separate
 /// string field.
 /// </summary>
 internal record PatchManifest(int Format, long Release, string Version, List<PatchFile> Files);
-internal record SignedPatch(string Payload, string Signature);
 /// <summary>
 /// MinimumFormat defaults to 1 and ProtectLocalEdits to false when a channel gives only address,
 /// key and minimum release.
 /// </summary>
 internal record PatchChannel(string Url, string PublicKey, long MinimumRelease, int MinimumFormat = 1, bool ProtectLocalEdits = false);
-/// <summary>
-/// File is nullable, so a change may carry no target file.
-/// </summary>
-internal record PatchChange(PatchFile? File, string OldHash, bool LocalEdit = false);
-internal record PatchPlan(PatchManifest Manifest, List<PatchChange> Changes, byte[]? SignedEnvelope = null);
 internal record PatchProgress(string Message, int Percent);
-internal record PatchBackup(string Path, string OldHash, string NewHash, string Backup);

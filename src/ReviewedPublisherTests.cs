@@ -79,5 +79,5 @@ internal static class ReviewedPublisherTests
     /// Rows are serialized under their record property names with the service's JSON options; ready
     /// defaults to true so that only the not-ready case turns it off.
     /// </summary>
-    internal static void Write(string path,long release,string version,List<PatchPublisher.ReviewedFile> rows,bool ready=true)=>File.WriteAllBytes(path,JsonSerializer.SerializeToUtf8Bytes(new {format=1,allow_unprotected_paths=true,ready,release,version,rows},PatchService.Json));
+    internal static void Write(string path,long release,string version,List<PatchPublisher.ReviewedFile> rows,bool ready=true)=>File.WriteAllBytes(path,JsonSerializer.SerializeToUtf8Bytes(new {format=1,allow_unprotected_paths=true,staging_only=true,ready_for_review=ready,requested_release=release,requested_version=version,files=rows},PatchService.Json));
 }

@@ -10,6 +10,9 @@ internal static class VoiceStartup
     private const string ManifestPath = "GalnolioVoice/VOICE-RUNTIME-MANIFEST.json";
     private const string BootstrapPath = "GalnolioVoice/portable-helper/GalnolioVoiceBootstrap.exe";
 
+    private sealed record VoiceRuntimeManifest(string Format, List<VoiceRuntimeFile> Files);
+    private sealed record VoiceRuntimeFile(string File, string Sha256, long Bytes);
+
     internal static List<PatchFile> ExpectedFiles(IReadOnlyList<PatchFile>? installed = null)
     {
         using Stream bundled = Resources.Open("voice-runtime-contract.json");

@@ -25,7 +25,7 @@ internal sealed class LauncherForm : Form {
     private readonly Action<Uri> openExternal;
     private LauncherPreferences preferences;
     private readonly string preferencesPath;
-    private static readonly Uri OfficialFacebook=new("https://news.example/launcher/");
+    private static readonly Uri OfficialFacebook=new("https://www.facebook.com/p/example-game-page/");
     private readonly Label reach=new(),ready=new();
     private readonly GoldButton play=new(){Text="PLAY",Primary=true},settings=new(){Text="Settings"},repair=new(){Text="Repair files"},updates=new(){Text="Updates"},minimize=new(){Text="—"},close=new(){Text="×"};
 
@@ -54,8 +54,9 @@ internal sealed class LauncherForm : Form {
         foreach(var l in new[]{reach,ready}){l.BackColor=Theme.Panel;l.ForeColor=Theme.Muted;l.AutoSize=false;Controls.Add(l);}Controls.AddRange(new Control[]{play,settings,repair,updates,minimize,close,downloadProgress,cancelUpdate}.Concat(news).ToArray());
         reach.Text="Checking server…";ready.Text=client.Installed?"Ready to play":"Choose your game folder in Settings";
         // Sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) after releasing the mouse capture
-        // lets Windows drag the borderless form as if its title bar had been grabbed.
-        play.Click+=async(_,_)=>await Play(); settings.Click+=(_,_)=>Settings(); repair.Click+=async(_,_)=>await Repair(); updates.Click+=async(_,_)=>await UpdateClient(); cancelUpdate.Click+=(_,_)=>updateCancellation?.Cancel(); news[2].Text="NEWS & FACEBOOK     ›"; FormClosing+=(_,e)=>{ if(updating){ e.Cancel=true; updateCancellation?.Cancel(); ready.Text="Finishing safely. Please wait, then close the launcher."; } }; close.Click+=(_,_)=>Close(); minimize.Click+=(_,_)=>WindowState=FormWindowState.Minimized; news[0].Click+=(_,_)=>Theme.Notice(this,"Ascendant gear","Forge Ascendant equipment and Grade 13 attributes with Level 5 materials.\n\nA full qualifying armor and accessory set unlocks the Rank 10 appearance."); news[1].Click+=(_,_)=>Theme.Notice(this,"Mount collection","Explore Ascension with our custom mount collection.\n\nYour owned mounts and equipment are available inside the game."); news[2].Click+=(_,_)=>{try{this.openExternal(OfficialFacebook);}catch(Exception ex){Theme.Notice(this,"News & Facebook","Your browser could not open the official news page.\n\n"+ex.Message);}}; MouseDown+=(_,e)=>{ if(e.Button==MouseButtons.Left){ ReleaseCapture(); SendMessage(Handle,0xA1,2,IntPtr.Zero);} };
+        // lets Windows drag the borderless form as if its title bar had been grabbed. Mono has no
+        // user32, so elsewhere a press on the background leaves the window where it is.
+        play.Click+=async(_,_)=>await Play(); settings.Click+=(_,_)=>Settings(); repair.Click+=async(_,_)=>await Repair(); updates.Click+=async(_,_)=>await UpdateClient(); cancelUpdate.Click+=(_,_)=>updateCancellation?.Cancel(); news[2].Text="NEWS & FACEBOOK     ›"; FormClosing+=(_,e)=>{ if(updating){ e.Cancel=true; updateCancellation?.Cancel(); ready.Text="Finishing safely. Please wait, then close the launcher."; } }; close.Click+=(_,_)=>Close(); minimize.Click+=(_,_)=>WindowState=FormWindowState.Minimized; news[0].Click+=(_,_)=>Theme.Notice(this,"Ascendant gear","Forge Ascendant equipment and Grade 13 attributes with Level 5 materials.\n\nA full qualifying armor and accessory set unlocks the Rank 10 appearance."); news[1].Click+=(_,_)=>Theme.Notice(this,"Mount collection","Explore Ascension with our custom mount collection.\n\nYour owned mounts and equipment are available inside the game."); news[2].Click+=(_,_)=>{try{this.openExternal(OfficialFacebook);}catch(Exception ex){Theme.Notice(this,"News & Facebook","Your browser could not open the official news page.\n\n"+ex.Message);}}; MouseDown+=(_,e)=>{ if(e.Button==MouseButtons.Left && OperatingSystem.IsWindows()){ ReleaseCapture(); SendMessage(Handle,0xA1,(IntPtr)2,IntPtr.Zero);} };
         Resize+=(_,_)=>LayoutControls();
         // A recovery left over from an interrupted update runs before the first status check and
         // before the timer starts. A recovery error is shown but still lets the status refresh
