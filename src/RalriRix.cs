@@ -9,8 +9,8 @@ using System.Windows.Forms;
 
 namespace RalriRix;
 
-// Records used by the built-in patcher: a manifest with its files and their previous
-// fingerprints, the signed envelope, the channel, planned changes, progress and backups.
+// Records used by the built-in patcher: the manifest, the channel and progress. Its files, the
+// signed envelope, planned changes and backups are in Models.cs.
 /// <summary>
 /// Release is a number compared against the channel's MinimumRelease, while Version is a separate
 /// string field.
