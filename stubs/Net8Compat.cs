@@ -68,7 +68,7 @@ internal static class Net8Compat
             using (key.PushSequence())
             {
                 key.WriteInteger(0);
-                foreach (var value in new[] { parameters.Modulus, parameters.Exponent, parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ }) key.WriteIntegerUnsigned(value);
+                foreach (var value in new[] { parameters.Modulus, parameters.Exponent, parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ }) key.WriteIntegerUnsigned(Trimmed(value));
             }
             var info = new AsnWriter(AsnEncodingRules.DER);
             using (info.PushSequence()) { info.WriteInteger(0); Algorithm(info); info.WriteOctetString(key.Encode()); }
@@ -84,6 +84,14 @@ internal static class Net8Compat
         var result = new byte[Math.Max(length, value.Length)];
         value.CopyTo(result.AsSpan(result.Length - value.Length));
         return result;
+    }
+
+    /// <summary>An unsigned big-endian value without its leading zero bytes, keeping at least one byte.</summary>
+    private static ReadOnlySpan<byte> Trimmed(byte[] value)
+    {
+        var span = value.AsSpan();
+        while (span.Length > 1 && span[0] == 0) span = span.Slice(1);
+        return span;
     }
 
     private static void Algorithm(AsnWriter writer)
