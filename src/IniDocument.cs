@@ -57,7 +57,7 @@ sealed class IniDocument
     {
         // A line break would let the value create extra keys or sections.
         if (value.IndexOfAny(new[] { '\r', '\n' }) >= 0) throw new ArgumentException("Single-line values only.");
-        var lines = Lines().ToList();
+        var lines = Lines().Where(l => l.Length > 0).ToList();
         var done = false;
         var insertAt = -1;
         var inSection = false;

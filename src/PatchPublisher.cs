@@ -98,7 +98,7 @@ static class PatchPublisher
   // Existing key files are never overwritten. Replacing them would make every existing publication
   // fail the signature check.
   if(File.Exists(privatePath)||File.Exists(publicPath))throw new IOException("Signing key already exists; it was not replaced.");
-  Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(privatePath))!);using RSA key=RSA.Create(3072);File.WriteAllText(privatePath,key.ExportPkcs8PrivateKeyPem());File.WriteAllText(publicPath,key.ExportSubjectPublicKeyInfoPem());
+  Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(privatePath))!);Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(publicPath))!);using RSA key=RSA.Create(3072);File.WriteAllText(privatePath,key.ExportPkcs8PrivateKeyPem());File.WriteAllText(publicPath,key.ExportSubjectPublicKeyInfoPem());
  }
  public static byte[] Sign(PatchManifest manifest,RSA key)
  {
@@ -113,10 +113,10 @@ static class PatchPublisher
   root=Path.GetFullPath(root);
   destination=Path.GetFullPath(destination);
   privatePath=Path.GetFullPath(privatePath);
-  // The client folder and the publication folder must not contain each other in the way tested
-  // here. Otherwise the published objects could be picked up as client files, or the key could be
+  // The client folder and the publication folder must not be the same folder or contain each
+  // other. Otherwise the published objects could be picked up as client files, or the key could be
   // published.
-  if(destination.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||privatePath.StartsWith(destination+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
+  if(Within(destination,root)||Within(root,destination)||privatePath.StartsWith(destination+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
    throw new IOException("Keep the publication folder outside the client, and the signing key outside publication.");
   using RSA key=RSA.Create();key.ImportFromPem(File.ReadAllText(privatePath));
   List<PatchFile> files=[];var paths=new List<string>();
