@@ -113,8 +113,8 @@ static class PatchPublisher
   root=Path.GetFullPath(root);
   destination=Path.GetFullPath(destination);
   privatePath=Path.GetFullPath(privatePath);
-  // The client folder and the publication folder must not be the same folder or contain each
-  // other. Otherwise the published objects could be picked up as client files, or the key could be
+  // The client folder and the publication folder must not contain each other in the way tested
+  // here. Otherwise the published objects could be picked up as client files, or the key could be
   // published.
   if(Within(destination,root)||Within(root,destination)||privatePath.StartsWith(destination+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
    throw new IOException("Keep the publication folder outside the client, and the signing key outside publication.");
