@@ -1,8 +1,4 @@
-using System.Security.Cryptography;
-using System.IO.Compression;
-using System.Windows.Forms;
 using System.Text.Json;
-using System.Runtime.Versioning;
 
 namespace RalriRix;
 

@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace RalriRix;
 
 internal sealed record SignedPatch(string Payload, string Signature);

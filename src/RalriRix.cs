@@ -1,12 +1,3 @@
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows.Forms;
-
 namespace RalriRix;
 
 // Records used by the built-in patcher: the manifest, the channel and progress. Its files, the

@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json;
 
