@@ -32,14 +32,10 @@ namespace RalriRix
             // Fixtures sit under a fresh GUID folder next to the report, so repeated runs never
             // see each other's files. The folder is left in place and its path is written to the
             // report.
-            string root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(report)), "test-fixtures", System.Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(report)), "test-fixtures", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             try
             {
-                bool running = false; ClientServices client = null; List<FileIssue> altered = null; ClientServices traversal = null, absent = null; PatchChannel playChannel = null;
-                int launches = 0; ProcessStartInfo launched = null;
-                int socialGames = 0, socialVoices = 0, socialPatchCalls = 0; List<Uri> openedLinks = new List<Uri>();
-                int extraLaunches = 0;
                 Func<string, byte[]> bytes = Encoding.ASCII.GetBytes;
                 // The preamble is taken from the encoding itself, so Latin1 gets no byte order
                 // mark, the UTF8Encoding(true) instance gets the UTF-8 mark, and the two UTF-16
@@ -52,10 +48,9 @@ namespace RalriRix
                     // share a name but sit in different sections, so a write must stay inside its
                     // own section.
                     byte[] body = encoding.GetBytes("[SERVER]\r\nIP=127.0.0.1\r\nPORT=5995\r\n;keep this\r\n[SYSTEM]\r\n screenwidth = 800  ;width\r\nSCREENHEIGHT=600\r\nFULL_WINDOWS=0\r\nAvatar=2\r\n[DEBUG]\r\nMAP_TERRAIN=1\r\nMAP_WATER=1\r\nSKILL_DISPLAY=1\r\nAVATAR=1\r\n;ö\r\n");
-                    byte[] source = new byte[preamble.Length + body.Length]; byte[] copiedBytes = source;
                     // Builds source as the preamble followed by the body, so the roundtrip check
                     // below sees the byte order mark exactly as a file on disk would carry it.
-                    int copiedBytesIndex = 0; ReadOnlySpan<byte> copiedBytesSource = preamble; copiedBytesSource.CopyTo((Span<byte>) copiedBytes.AsSpan(copiedBytesIndex, copiedBytesSource.Length)); copiedBytesIndex += copiedBytesSource.Length; copiedBytesSource = body; copiedBytesSource.CopyTo((Span<byte>) copiedBytes.AsSpan(copiedBytesIndex, copiedBytesSource.Length)); copiedBytesIndex += copiedBytesSource.Length;
+                    byte[] source = [.. preamble, .. body];
                     var document = new IniDocument(source);
                     // Parsing and writing back with no edits must give identical bytes, including
                     // the preamble, line endings and comments.
@@ -90,13 +85,13 @@ namespace RalriRix
                 // hashes and sizes are taken from these same bytes.
                 byte[] original = new byte[] { 10, 11, 12 }; File.WriteAllBytes(Path.Combine(cacheDir, "a.gwo"), original); File.WriteAllBytes(Path.Combine(cacheDir, "b.gwo"), original);
                 var manifest = new ClientManifest("test", new List<FileEntry> { new FileEntry("a.gwo", ClientServices.Hash(original), original.LongLength), new FileEntry("b.gwo", ClientServices.Hash(original), original.LongLength) });
-                running = false; client = new ClientServices(gameDir, cacheDir, manifest, () => running, Path.Combine(root, "backups"));
+                bool running = false; var client = new ClientServices(gameDir, cacheDir, manifest, () => running, Path.Combine(root, "backups"));
                 Ok("game launch targets selected executable", client.LaunchInfo().FileName == Path.Combine(gameDir, "GodsWar.exe") && client.LaunchInfo().WorkingDirectory == gameDir && client.LaunchInfo().Arguments == "");
                 byte[] configBefore = File.ReadAllBytes(client.ConfigPath);
                 // The game folder starts without a.gwo and b.gwo, so both must be reported as
                 // Missing before Repair copies them in from the cache.
                 var missingIssues = client.Verify(); Ok("missing files detected", missingIssues.Count == 2 && missingIssues.All(i => i.Problem == "Missing")); client.Repair(missingIssues); Ok("restored bytes verified", client.Verify().Count == 0);
-                File.WriteAllBytes(Path.Combine(gameDir, "a.gwo"), new byte[] { 90 }); altered = client.Verify(); Ok("altered file detected", altered.Count == 1 && altered[0].File.Name == "a.gwo");
+                File.WriteAllBytes(Path.Combine(gameDir, "a.gwo"), new byte[] { 90 }); var altered = client.Verify(); Ok("altered file detected", altered.Count == 1 && altered[0].File.Name == "a.gwo");
                 // With the running callback returning true, Repair must refuse. The flag is set
                 // back to false so the later repairs are allowed.
                 running = true; Throws<InvalidOperationException>("repair blocked while game runs", () => client.Repair(altered)); running = false;
@@ -108,17 +103,17 @@ namespace RalriRix
                 File.WriteAllBytes(Path.Combine(cacheDir, "a.gwo"), original); client.Repair(altered); Ok("repair success", client.Verify().Count == 0);
                 // A manifest entry that points outside the game folder must make Verify throw, not
                 // resolve the path.
-                traversal = new ClientServices(gameDir, cacheDir, new ClientManifest("bad", new List<FileEntry> { new FileEntry("../outside", "", 0) }), () => false, root);
+                var traversal = new ClientServices(gameDir, cacheDir, new ClientManifest("bad", new List<FileEntry> { new FileEntry("../outside", "", 0) }), () => false, root);
                 Throws<IOException>("repair traversal rejected", () => traversal.Verify());
                 // Commit is given a hash that cannot match the current config, so it must refuse
                 // the write and the config bytes must stay unchanged.
                 Throws<IOException>("changed file is not overwritten", () => client.Commit(client.ConfigPath, new byte[1], "wrong-hash"));
                 Ok("failed commit preserves config", configBefore.SequenceEqual(File.ReadAllBytes(client.ConfigPath)));
-                absent = new ClientServices(Path.Combine(root, "absent"), cacheDir, manifest, () => false, root);
+                var absent = new ClientServices(Path.Combine(root, "absent"), cacheDir, manifest, () => false, root);
                 Throws<FileNotFoundException>("missing client cannot launch", () => absent.LaunchInfo());
                 string lifecyclePreferences = Path.Combine(root, "launcher-settings.json");
                 using (var lifecycleKey = RSA.Create(2048)) {
-                playChannel = CriticalPlayTests.SeedFixture(gameDir, lifecycleKey);
+                var playChannel = CriticalPlayTests.SeedFixture(gameDir, lifecycleKey);
                 // The launch action does nothing here, because this window is only used for the
                 // resize checks.
                 using (var lifecycleLauncher = new LauncherForm(gameDir, _ => { }, null, lifecyclePreferences, () => Task.CompletedTask, () => false, path => new PatchService(path, playChannel, null, () => false))) {
@@ -131,7 +126,7 @@ namespace RalriRix
                     lifecycleLauncher.ClientSize = new Size(1100, 688);
                     Ok("resize restores positive fonts", lifecycleLauncher.Controls.Cast<Control>().All(c => c.Font.Size > 0));
                 }
-                launches = 0; launched = null;
+                int launches = 0; ProcessStartInfo? launched = null;
                 var playWindow = new LauncherForm(gameDir, info => { launches++; launched = info; }, null, lifecyclePreferences, () => Task.CompletedTask, () => false, path => new PatchService(path, playChannel, null, () => false));
                 try {
                     playWindow.Show(); Application.DoEvents();
@@ -176,6 +171,7 @@ namespace RalriRix
                 Ok("game config unchanged after all window actions", configBefore.SequenceEqual(File.ReadAllBytes(client.ConfigPath)));
                 RecoveryEntryTests.RunUi(root, Ok);
                 string socialRuntime = Path.Combine(root, "social-only"); Directory.CreateDirectory(socialRuntime);
+                int socialGames = 0, socialVoices = 0, socialPatchCalls = 0; List<Uri> openedLinks = new List<Uri>();
                 // socialRuntime holds no game files. The link opener is injected so the news click
                 // can be counted without starting a browser.
                 using (var socialWindow = new LauncherForm(socialRuntime, info => socialGames++, null, lifecyclePreferences, () => { socialVoices++; return Task.CompletedTask; }, () => false, path => { socialPatchCalls++; return new PatchService(path, playChannel, null, () => false); }, uri => openedLinks.Add(uri))) {
@@ -193,7 +189,7 @@ namespace RalriRix
                     Ok("bottom Updates keeps its separate signed-updater route", socialPatchCalls == switchedFacebookPatchCalls + 1 && openedLinks.Count == 1 && socialGames == 0 && socialVoices == 0 && socialWindow.Controls.OfType<Label>().Any(c => c.Text.StartsWith("Choose your game folder in Settings.")));
                     socialWindow.Close(); Application.DoEvents();
                 }
-                extraLaunches = 0;
+                int extraLaunches = 0;
                 // The running check returns true here, so Play must still launch exactly once
                 // while a game is already running.
                 using (var extraWindow = new LauncherForm(gameDir, info => extraLaunches++, null, lifecyclePreferences, () => Task.CompletedTask, () => true, path => new PatchService(path, playChannel, null, () => false))) {
