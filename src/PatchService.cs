@@ -433,8 +433,8 @@ internal sealed class PatchService : IDisposable
         // one name.
         foreach (var path in paths)
         {
-            var anyAncestor = path.IndexOf('/');
-            while (anyAncestor >= 0) { if (paths.Contains(path[..anyAncestor])) throw new InvalidDataException("Conflicting update paths."); anyAncestor = path.IndexOf('/', anyAncestor + 1); }
+            var slash = path.IndexOf('/');
+            while (slash >= 0) { if (paths.Contains(path[..slash])) throw new InvalidDataException("Conflicting update paths."); slash = path.IndexOf('/', slash + 1); }
         }
         RequireSameReleaseIdentity(manifest);
         return manifest;

@@ -3,13 +3,12 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
-using WinForms = System.Windows.Forms.Application;
 
 namespace RalriRix;
 
 internal static class RecoveryEntryTests
 {
-    private static (string Area, PatchChannel Channel, Feed Feed) Fixture(string area, string name, RSA key)
+    private static (string Game, PatchChannel Channel, Feed Feed) Fixture(string area, string name, RSA key)
     {
         var game = Path.Combine(area, name);
         var channel = CriticalPlayTests.SeedFixture(game, key);
@@ -44,16 +43,16 @@ internal static class RecoveryEntryTests
         Directory.CreateDirectory(area);
         using var key = RSA.Create(2048);
         var fixture = Fixture(area, "committed-missing-game", key);
-        var exe = Path.Combine(fixture.Area, "GodsWar.exe");
+        var exe = Path.Combine(fixture.Game, "GodsWar.exe");
         var expected = File.ReadAllBytes(exe);
-        var config = Path.Combine(fixture.Area, "config.ini");
-        var user = Path.Combine(fixture.Area, "Localization/en_us/Settings/User/profile.ini");
+        var config = Path.Combine(fixture.Game, "config.ini");
+        var user = Path.Combine(fixture.Game, "Localization/en_us/Settings/User/profile.ini");
         var configBefore = File.ReadAllBytes(config);
         var userBefore = File.ReadAllBytes(user);
         File.Delete(exe);
 
-        var services = new ClientServices(fixture.Area, null, null, null, null);
-        using (var patch = new PatchService(fixture.Area, fixture.Channel, fixture.Feed, () => false))
+        var services = new ClientServices(fixture.Game, null, null, null, null);
+        using (var patch = new PatchService(fixture.Game, fixture.Channel, fixture.Feed, () => false))
         {
             Check("missing core executable is not playable", !services.Installed);
             Check("authenticated existing folder remains eligible for Updates", services.CanUpdate(patch));
@@ -86,33 +85,33 @@ internal static class RecoveryEntryTests
         Check("unknown folder recovery check does not create updater state", !Directory.Exists(Path.Combine(unknown, ".galnolio-update")));
 
         var unsigned = Fixture(area, "missing-authentication", key);
-        File.Delete(Path.Combine(unsigned.Area, "GodsWar.exe"));
-        File.Delete(Path.Combine(unsigned.Area, ".galnolio-update/trusted-manifest.json"));
-        using (var patch = new PatchService(unsigned.Area, unsigned.Channel, null, () => false))
-        Reject(() => new ClientServices(unsigned.Area, null, null, null, null).CanUpdate(patch), Check,
+        File.Delete(Path.Combine(unsigned.Game, "GodsWar.exe"));
+        File.Delete(Path.Combine(unsigned.Game, ".galnolio-update/trusted-manifest.json"));
+        using (var patch = new PatchService(unsigned.Game, unsigned.Channel, null, () => false))
+        Reject(() => new ClientServices(unsigned.Game, null, null, null, null).CanUpdate(patch), Check,
             "unsigned installation record does not authorize recovery");
         var forged = Fixture(area, "forged-authentication", key);
-        File.Delete(Path.Combine(forged.Area, "GodsWar.exe"));
-        var forgedManifest = Path.Combine(forged.Area, ".galnolio-update/trusted-manifest.json");
+        File.Delete(Path.Combine(forged.Game, "GodsWar.exe"));
+        var forgedManifest = Path.Combine(forged.Game, ".galnolio-update/trusted-manifest.json");
         var envelope = JsonSerializer.Deserialize<SignedPatch>(File.ReadAllBytes(forgedManifest), PatchService.Json)!;
         File.WriteAllBytes(forgedManifest, JsonSerializer.SerializeToUtf8Bytes(
             envelope with { Signature = Convert.ToBase64String(new byte[256]) }, PatchService.Json));
-        using (var patch = new PatchService(forged.Area, forged.Channel, null, () => false))
-        Reject(() => new ClientServices(forged.Area, null, null, null, null).CanUpdate(patch), Check,
+        using (var patch = new PatchService(forged.Game, forged.Channel, null, () => false))
+        Reject(() => new ClientServices(forged.Game, null, null, null, null).CanUpdate(patch), Check,
             "forged signature does not authorize recovery");
 
 
         var fresh = Fixture(area, "fresh-signed-package", key);
         // The signed envelope is placed as a release listing while the committed state is deleted,
         // which recreates a freshly unpacked package that has no install record.
-        File.WriteAllBytes(Path.Combine(fresh.Area, "RELEASE-SIGNATURE.json"), fresh.Feed.Envelope);
-        File.Delete(Path.Combine(fresh.Area, ".galnolio-update/installed.json"));
-        File.Delete(Path.Combine(fresh.Area, ".galnolio-update/trusted-manifest.json"));
-        File.Delete(Path.Combine(fresh.Area, "GodsWar.exe"));
-        using (var patch = new PatchService(fresh.Area, fresh.Channel, fresh.Feed, () => false))
+        File.WriteAllBytes(Path.Combine(fresh.Game, "RELEASE-SIGNATURE.json"), fresh.Feed.Envelope);
+        File.Delete(Path.Combine(fresh.Game, ".galnolio-update/installed.json"));
+        File.Delete(Path.Combine(fresh.Game, ".galnolio-update/trusted-manifest.json"));
+        File.Delete(Path.Combine(fresh.Game, "GodsWar.exe"));
+        using (var patch = new PatchService(fresh.Game, fresh.Channel, fresh.Feed, () => false))
         {
             Check("fresh clean package can recover using its authenticated release listing",
-                new ClientServices(fresh.Area, null, null, null, null).CanUpdate(patch));
+                new ClientServices(fresh.Game, null, null, null, null).CanUpdate(patch));
             // The release listing allows only recovery through Updates; Play stays refused until
             // Install has committed trusted state.
             using (var play = patch.AcquirePlayLease())
@@ -120,29 +119,29 @@ internal static class RecoveryEntryTests
             var plan = await patch.Check();
             await patch.Install(plan);
             Check("fresh package recovery commits verified state through normal Updates",
-                new ClientServices(fresh.Area, null, null, null, null).Installed && patch.TrustedInstalledFiles() is not null);
+                new ClientServices(fresh.Game, null, null, null, null).Installed && patch.TrustedInstalledFiles() is not null);
         }
 
         var pending = Fixture(area, "pending-recovery", key);
-        File.Delete(Path.Combine(pending.Area, "GodsWar.exe"));
-        var journal = Path.Combine(pending.Area, ".galnolio-update/journal.json");
+        File.Delete(Path.Combine(pending.Game, "GodsWar.exe"));
+        var journal = Path.Combine(pending.Game, ".galnolio-update/journal.json");
         // The journal text is an arbitrary marker; the StartsWith check proves that testing
         // eligibility neither replays nor clears a pending journal.
         File.WriteAllText(journal, "pending fixture handled only by normal updater");
-        using (var patch = new PatchService(pending.Area, pending.Channel, null, () => false))
+        using (var patch = new PatchService(pending.Game, pending.Channel, null, () => false))
             Check("folder eligibility leaves pending recovery to the normal updater",
-                new ClientServices(pending.Area, null, null, null, null).CanUpdate(patch) &&
+                new ClientServices(pending.Game, null, null, null, null).CanUpdate(patch) &&
                 File.ReadAllText(journal).StartsWith("pending fixture"));
 
         var noPrivate = Fixture(area, "missing-private-config", key);
-        File.Delete(Path.Combine(noPrivate.Area, "GodsWar.exe"));
+        File.Delete(Path.Combine(noPrivate.Game, "GodsWar.exe"));
         // A signed installation without config.ini is refused for recovery, and the check also
         // confirms the file is not recreated.
-        File.Delete(Path.Combine(noPrivate.Area, "config.ini"));
-        using (var patch = new PatchService(noPrivate.Area, noPrivate.Channel, null, () => false))
+        File.Delete(Path.Combine(noPrivate.Game, "config.ini"));
+        using (var patch = new PatchService(noPrivate.Game, noPrivate.Channel, null, () => false))
             Check("recovery does not fabricate missing private config",
-                !new ClientServices(noPrivate.Area, null, null, null, null).CanUpdate(patch) &&
-                !File.Exists(Path.Combine(noPrivate.Area, "config.ini")));
+                !new ClientServices(noPrivate.Game, null, null, null, null).CanUpdate(patch) &&
+                !File.Exists(Path.Combine(noPrivate.Game, "config.ini")));
     }
 
     /// <summary>Automated recovery activation of both visible controls without asserting pixels.</summary>
@@ -156,23 +155,23 @@ internal static class RecoveryEntryTests
             // Each button gets its own fixture folder, since a shared folder would already be
             // repaired for the second button.
             var fixture = Fixture(area, button.Replace(' ', '-'), key);
-            var exe = Path.Combine(fixture.Area, "GodsWar.exe");
+            var exe = Path.Combine(fixture.Game, "GodsWar.exe");
             var expected = File.ReadAllBytes(exe);
             File.Delete(exe);
             int games = 0, voices = 0;
             // The callbacks count game and voice starts, so recovery can be shown to launch
             // neither.
-            using var form = new LauncherForm(fixture.Area, _ => games++, null, null,
+            using var form = new LauncherForm(fixture.Game, _ => games++, null, null,
                 () => { voices++; return Task.CompletedTask; }, () => false,
                 folder => new PatchService(folder, fixture.Channel, fixture.Feed, () => false), null);
             form.Show();
-            WinForms.DoEvents();
+            Application.DoEvents();
             var controlButton = form.Controls.OfType<Button>().Single(b => b.Text == button);
             controlButton.PerformClick();
             var deadline = DateTime.UtcNow.AddSeconds(10);
             // Polls for up to 10 seconds until the button is enabled again, which marks the end of
             // the async recovery; if the deadline passes, the check below fails on Enabled.
-            while (!controlButton.Enabled && DateTime.UtcNow < deadline) { WinForms.DoEvents(); Thread.Sleep(10); }
+            while (!controlButton.Enabled && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(10); }
             // Label texts are captured only to put the status into the check name when it fails;
             // no pixels or exact wording are asserted.
             var visible = string.Join(" | ", form.Controls.OfType<Label>().Select(label => label.Text));
@@ -182,7 +181,7 @@ internal static class RecoveryEntryTests
                 fixture.Feed.Downloads == 1);
             Check($"{button} recovery does not start game or voice", games == 0 && voices == 0);
             form.Close();
-            WinForms.DoEvents();
+            Application.DoEvents();
         }
     }
 

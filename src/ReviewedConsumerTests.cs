@@ -4,8 +4,7 @@ using System.Text.Json;
 namespace RalriRix;
 internal static class ReviewedConsumerTests {
     public static async Task Run(string home, Action<string, bool> Check) {
-        string? area = null, full = null;
-        using RSA key = RSA.Create(2048); area = Path.Combine(home, "reviewed-consumer");
+        using RSA key = RSA.Create(2048); string area = Path.Combine(home, "reviewed-consumer");
         Directory.CreateDirectory(area);
         PatchChannel signed = new("http://127.0.0.1:8766/manifest.json", key.ExportSubjectPublicKeyInfoPem(), 2026110301, 2, true);
         PatchChannel cfg = PatchService.LoadChannel();
@@ -33,8 +32,8 @@ internal static class ReviewedConsumerTests {
             plan = await d.Check(null, default);
             Check("signed reviewed prior authorizes known legacy bytes", plan.Changes.All(c=>!c.LocalEdit));
             await d.Install(plan,null,default,false);
-            var old = JsonSerializer.Deserialize<InstalledPatch>(File.ReadAllBytes(Path.Combine(game, ".galnolio-update/installed.json")), PatchService.Json);
-            Check("installed state records all verified release files", old?.Files?.Count == 2 && old.Files.Any(f => f.Path == "Effect/new.gwo"));
+            var installed = JsonSerializer.Deserialize<InstalledPatch>(File.ReadAllBytes(Path.Combine(game, ".galnolio-update/installed.json")), PatchService.Json);
+            Check("installed state records all verified release files", installed?.Files?.Count == 2 && installed.Files.Any(f => f.Path == "Effect/new.gwo"));
             Check("update preserves player preferences and private profile", File.ReadAllText(Path.Combine(game, "config.ini")) == "private preferences" && File.ReadAllText(Path.Combine(game, "Localization/en_us/Settings/User/profile.ini")) == "private profile");
         }
         // No prior list is given. The next release is accepted only because the previous install
@@ -115,10 +114,10 @@ internal static class ReviewedConsumerTests {
             await Assert("consumer rejects signed protected path " + protectedFile, () => d.Check(null, default));
         }
 
-        full = MakeGame(area, "full-baseline-guard");
+        string full = MakeGame(area, "full-baseline-guard");
         Feed fullBase = Make(2026110301, null, [ClientServices.Hash(new byte[] { 1, 2, 3 })]);
-        using (var fillc = new PatchService(full, signed, fullBase, () => false)) {
-            var fillp = await fillc.Check(null, default); await fillc.Install(fillp, null, default, false);
+        using (var fullServices = new PatchService(full, signed, fullBase, () => false)) {
+            var fullPlan = await fullServices.Check(null, default); await fullServices.Install(fullPlan, null, default, false);
         }
         Feed fullNext = Make(2026110302);
         // The new bytes are served for Effect/new.gwo, so the install actually changes that file
@@ -130,7 +129,7 @@ internal static class ReviewedConsumerTests {
             // The hook fires after files are applied and overwrites the unchanged GodsWar.exe with
             // 6,6,6. Full verification of the new release must then fail, even though that row did
             // not change between releases.
-            d.AfterApply = n => File.WriteAllBytes(Path.Combine(full!, "GodsWar.exe"), new byte[] { 6, 6, 6 });
+            d.AfterApply = n => File.WriteAllBytes(Path.Combine(full, "GodsWar.exe"), new byte[] { 6, 6, 6 });
             await Assert("unchanged-file edit blocks full release advancement", () => d.Install(plan, null, default, false));
             var old = JsonSerializer.Deserialize<InstalledPatch>(File.ReadAllBytes(Path.Combine(full, ".galnolio-update/installed.json")), PatchService.Json);
             // The rollback must restore Effect/new.gwo to 9,8,7 rather than leave the 2,2,2 from
@@ -174,7 +173,7 @@ internal static class ReviewedConsumerTests {
         /// content hash. An unknown hash throws KeyNotFoundException, which the service sees as a
         /// failed download.
         /// </summary>
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) { var name = r.RequestUri!.Segments[^1]; byte[] b; if (name is "manifest.json" or "manifest-world1-voice.json") b = Envelope; else { Downloads++; b = Objects[r.RequestUri!.Segments[^1]]; }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) { var name = r.RequestUri!.Segments[^1]; byte[] b; if (name is "manifest.json" or "manifest-world1-voice.json") b = Envelope; else { Downloads++; b = Objects[name]; }
             return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(b) });
         }
     }

@@ -150,10 +150,10 @@ sealed class ClientServices
         var port = config.Number("SERVER", "PORT", 5995);
         if (string.IsNullOrWhiteSpace(host) || port is < 1 or > 65535) return false;
         // Each port gets 1.8 seconds, and any failure counts as unreachable.
-        async Task<bool> Ports(int p) { try { using var c = new TcpClient(); using var t = new CancellationTokenSource(1800); await c.ConnectAsync(host, p, t.Token); return true; } catch { return false; } }
+        async Task<bool> Connects(int p) { try { using var c = new TcpClient(); using var t = new CancellationTokenSource(1800); await c.ConnectAsync(host, p, t.Token); return true; } catch { return false; } }
         // Both the configured port (5995 when unset or not a number) and 5997 must accept a
         // connection.
-        return (await Task.WhenAll(Ports(port), Ports(5997))).All(x => x);
+        return (await Task.WhenAll(Connects(port), Connects(5997))).All(x => x);
     }
 }
 

@@ -146,7 +146,7 @@ internal sealed class LauncherForm : Form {
     /// The refreshing flag stops a slow reachability check from overlapping with the next 30-second
     /// tick or with the first refresh from Shown.
     /// </summary>
-    private async Task RefreshStatus() { if(refreshing || IsDisposed) return; refreshing=true; try { var installed=client.Installed && await client.Reachable(); if(!IsDisposed){ reach.Text=installed ? "●  Ascension server reachable" : "●  Ascension server unavailable"; reach.ForeColor=installed? Color.FromArgb(134,211,166): Color.FromArgb(224,154,136); } } catch { if(!IsDisposed) reach.Text="Server status unavailable"; } finally { refreshing=false; } }
+    private async Task RefreshStatus() { if(refreshing || IsDisposed) return; refreshing=true; try { var reachable=client.Installed && await client.Reachable(); if(!IsDisposed){ reach.Text=reachable ? "●  Ascension server reachable" : "●  Ascension server unavailable"; reach.ForeColor=reachable? Color.FromArgb(134,211,166): Color.FromArgb(224,154,136); } } catch { if(!IsDisposed) reach.Text="Server status unavailable"; } finally { refreshing=false; } }
     private async Task Play(){ if(updating || !play.Enabled)return; play.Enabled=false; try {
         // The game's running state is read before any checks. A game that appears only while the
         // launcher is verifying or preparing voice is treated as opened elsewhere and is not
