@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace RalriRix;
 
@@ -11,7 +12,7 @@ internal static class CriticalPlayTests
     /// Builds a client folder whose installed record and signed manifest both match the bytes on
     /// disk. Tests then break one piece at a time.
     /// </summary>
-    internal static PatchChannel SeedFixture(string root, System.Security.Cryptography.RSA key)
+    internal static PatchChannel SeedFixture(string root, RSA key)
     {
         Directory.CreateDirectory(root);
         var required = PatchService.RequiredPlayFiles.Concat(new[]
@@ -43,7 +44,7 @@ internal static class CriticalPlayTests
         // Only the signed manifest is trusted. installed.json is written unsigned so the
         // forged-record test can edit it.
         File.WriteAllBytes(Path.Combine(updateDir, "trusted-manifest.json"), PatchPublisher.Sign(manifest, key));
-        File.WriteAllBytes(Path.Combine(updateDir, "installed.json"), System.Text.Json.JsonSerializer
+        File.WriteAllBytes(Path.Combine(updateDir, "installed.json"), JsonSerializer
             .SerializeToUtf8Bytes(new InstalledPatch(manifest.Release, manifest.Version, entries), PatchService.Json));
         return new PatchChannel(
             "http://127.0.0.1:8766/manifest.json",
@@ -191,7 +192,7 @@ internal static class CriticalPlayTests
         string forged = Path.Combine(root, "forged");
         PatchChannel forgedChannel = SeedFixture(forged, key);
         string recordPath = Path.Combine(forged, ".galnolio-update/installed.json");
-        InstalledPatch record = System.Text.Json.JsonSerializer.Deserialize<InstalledPatch>(
+        InstalledPatch record = JsonSerializer.Deserialize<InstalledPatch>(
             File.ReadAllBytes(recordPath), PatchService.Json)!;
         // The executable and its record entry are changed together so they agree. Only the signed
         // manifest can then reveal the mismatch.
@@ -202,7 +203,7 @@ internal static class CriticalPlayTests
                 ? f with { Sha256 = ClientServices.Hash(new byte[] { 9, 9, 9, 9 }) }
                 : f).ToList()
         };
-        File.WriteAllBytes(recordPath, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
+        File.WriteAllBytes(recordPath, JsonSerializer.SerializeToUtf8Bytes(
             record, PatchService.Json));
         using (var service = new PatchService(forged, forgedChannel, null, () => false))
         using (var lease = service.AcquirePlayLease())
@@ -214,11 +215,11 @@ internal static class CriticalPlayTests
         string unsigned = Path.Combine(root, "unsigned");
         PatchChannel unsignedChannel = SeedFixture(unsigned, key);
         string trusted = Path.Combine(unsigned, ".galnolio-update/trusted-manifest.json");
-        SignedPatch signed = System.Text.Json.JsonSerializer.Deserialize<SignedPatch>(
+        SignedPatch signed = JsonSerializer.Deserialize<SignedPatch>(
             File.ReadAllBytes(trusted), PatchService.Json)!;
         // The signature is kept and the payload becomes base64 of "{}". The signature no longer
         // covers the payload, so verification must fail before any file is hashed.
-        File.WriteAllBytes(trusted, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
+        File.WriteAllBytes(trusted, JsonSerializer.SerializeToUtf8Bytes(
             signed with { Payload = Convert.ToBase64String("{}"u8.ToArray()) },
             PatchService.Json));
         using (var service = new PatchService(unsigned, unsignedChannel, null, () => false))
@@ -279,13 +280,13 @@ internal static class CriticalPlayTests
                 passed.Add(name);
             });
         }
-        catch (Exception error_)
+        catch (Exception exception)
         {
-            error = error_.ToString();
+            error = exception.ToString();
         }
         // The report is written on failure as well, with the fixture path kept for inspection. The
         // exit code is 0 only if no exception escaped.
-        File.WriteAllText(report, System.Text.Json.JsonSerializer.Serialize(
+        File.WriteAllText(report, JsonSerializer.Serialize(
             new { Ok = error is null, Count = passed.Count, Passed = passed, Error = error,
                 Fixtures = root, Isolated = true }, PatchService.Json));
         return error is null ? 0 : 1;

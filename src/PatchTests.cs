@@ -88,7 +88,7 @@ static class PatchTests {
             var files = new List<PatchFile>();
             foreach (var item in new[] {
                 ("GodsWar.exe", new byte[] { 4, 5, 6 }),
-                (Path.Combine("Effect", "new.gwo").Replace('\\', '/'), new byte[] { 9, 8, 7 })
+                ("Effect/new.gwo", new byte[] { 9, 8, 7 })
             }) {
                 // Objects are stored under the same hash the manifest lists, so the Feed can serve
                 // them by URI segment.

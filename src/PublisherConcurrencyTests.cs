@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
 namespace RalriRix;
 
 internal static class PublisherConcurrencyTests
@@ -41,18 +44,18 @@ internal static class PublisherConcurrencyTests
         return result;
     }
 
-    private static PatchManifest ReadManifest(string destination, System.Security.Cryptography.RSA key)
+    private static PatchManifest ReadManifest(string destination, RSA key)
     {
-        var envelope = System.Text.Json.JsonSerializer.Deserialize<SignedPatch>(
+        var envelope = JsonSerializer.Deserialize<SignedPatch>(
             File.ReadAllBytes(Path.Combine(destination, "manifest.json")), PatchService.Json)
             ?? throw new InvalidDataException("Missing publication envelope.");
         var payload = Convert.FromBase64String(envelope.Payload);
         // The signature covers the decoded payload bytes, not the JSON text of the envelope, so it
         // is checked before the payload is parsed.
         if (!key.VerifyData(payload, Convert.FromBase64String(envelope.Signature),
-            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1))
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             throw new InvalidDataException("Publisher test received an invalid signature.");
-        return System.Text.Json.JsonSerializer.Deserialize<PatchManifest>(payload, PatchService.Json)
+        return JsonSerializer.Deserialize<PatchManifest>(payload, PatchService.Json)
             ?? throw new InvalidDataException("Missing publication manifest.");
     }
 
@@ -71,8 +74,8 @@ internal static class PublisherConcurrencyTests
     {
         home = Path.Combine(home, "publisher-concurrency");
         Directory.CreateDirectory(home);
-        using var key = System.Security.Cryptography.RSA.Create(2048);
-        using var wrongKey = System.Security.Cryptography.RSA.Create(2048);
+        using var key = RSA.Create(2048);
+        using var wrongKey = RSA.Create(2048);
         var privatePath = Path.Combine(home, "signing.pem");
         var wrongPrivatePath = Path.Combine(home, "wrong-signing.pem");
         File.WriteAllText(privatePath, key.ExportPkcs8PrivateKeyPem());
@@ -156,7 +159,7 @@ internal static class PublisherConcurrencyTests
         var stale = Failure(() => PatchPublisher.Publish(late.Root, late.Destination, privatePath, 21,
             "stale-after-copy", () =>
             {
-                // Simulates the fixed legacy writer's small critical section
+                // Simulates the legacy writer's small critical section
                 // landing while publication is still copying immutable objects.
                 PatchService.Atomic(Path.Combine(late.Destination, "releases", "22.json"), higherEnvelope);
                 PatchService.Atomic(Path.Combine(late.Destination, "manifest.json"), higherEnvelope);
